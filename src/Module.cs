@@ -1,0 +1,393 @@
+/*
+ * Implements the viewer's GLUT callbacks and the surface helpers they call, as static members that
+ * share module-level state such as surf, the mouse fields, angleX, angleY, trans, move, resX and
+ * resY. The mouse and motion callbacks record the pointer and button, then either change the
+ * camera values or, when move is set, push the selected control point of surf. The keyboard and
+ * arrow-key callbacks change surf's level, shading, mesh visibility and selection index, and input
+ * callbacks end by requesting a redraw. display rebuilds both matrices through setProjection and
+ * then draws the grid and the surface. The surface helpers read and write its fields directly by
+ * byte offset.
+ */
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Security;
+
+internal unsafe partial class Module {
+    /// <summary>
+    /// These externs bind straight to native functions with their signatures kept as declared, so
+    /// each call passes its arguments through unchanged.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern ostream* writeChar(ostream* p0, byte p1);
+    [SpecialName]
+    public static ostream* writeChar(ostream* n, sbyte __unnamed000) {
+        // The cast is unchecked by default, so negative values wrap rather than throw: -1 is
+        // passed on as 255.
+        return writeChar(n, (byte)__unnamed000);
+    }
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern ostream* flushStream(ostream* p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glEnd();
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glVertex3f(float p0, float p1, float p2);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glBegin(uint p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glColor3f(float p0, float p1, float p2);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glRotated(double p0, double p1, double p2, double p3);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glTranslated(double p0, double p1, double p2);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void gluLookAt(double p0, double p1, double p2, double p3, double p4, double p5, double p6, double p7, double p8);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void gluPerspective(double p0, double p1, double p2, double p3);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glLoadIdentity();
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glMatrixMode(uint p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glDisable(uint p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glClearColor(float p0, float p1, float p2, float p3);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glMaterialfv(uint p0, uint p1, float* p2);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glLightModelfv(uint p0, float* p1);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glEnable(uint p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glLightfv(uint p0, uint p1, float* p2);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glutSwapBuffers();
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glClear(uint p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glutPostRedisplay();
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void exit(int p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glViewport(int p0, int p1, int p2, int p3);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glutMainLoop();
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glutInitDisplayMode(uint p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glutInitWindowSize(int p0, int p1);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glutInitWindowPosition(int p0, int p1);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void* @new(uint p0);
+    public static ostream* endl(ostream* _outs) {
+        ostream* n;
+        // Writes byte 10 and then flushes the stream that writeChar returned, so both steps act on
+        // the same stream and it can be chained.
+        n = writeChar(_outs, (byte)10);
+        flushStream(n);
+        return n;
+    }
+    public static ostream* flush(ostream* _outs) {
+        return flushStream(_outs);
+    }
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern ostream* writeString(ostream* p0, sbyte* p1);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void delete(void* p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glPopMatrix();
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glutSolidCube(double p0);
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glPushMatrix();
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern void glNormal3f(float p0, float p1, float p2);
+    public static void drawReference() {
+        // Draws eleven grid lines in each direction at 0, 10, … 100 on the z = 0 plane, each 100
+        // units long, in grey. After them come three axis lines in red, green and blue that run
+        // from -10 to 110, so they stick out past the grid's edges.
+        float n;
+        int s = 0;
+        glColor3f(0.7f, 0.7f, 0.7f);
+        do {
+            // Each pass opens its own primitive for two segments: one at x = s running along y,
+            // and one at y = s running along x.
+            glBegin(1u);
+            n = s;
+            glVertex3f(n, (float)0, (float)0);
+            glVertex3f(n, 100f, (float)0);
+            glVertex3f((float)0, n, (float)0);
+            glVertex3f(100f, n, (float)0);
+            glEnd();
+            s = s+10;
+        } while (s <= 100);
+        glColor3f((float)1, (float)0, (float)0);
+        glBegin(1u);
+        glVertex3f(-10f, (float)0, (float)0);
+        glVertex3f(110f, (float)0, (float)0);
+        glEnd();
+        glColor3f((float)0, (float)1, (float)0);
+        glBegin(1u);
+        glVertex3f((float)0, -10f, (float)0);
+        glVertex3f((float)0, 110f, (float)0);
+        glEnd();
+        glColor3f((float)0, (float)0, (float)1);
+        glBegin(1u);
+        glVertex3f((float)0, (float)0, -10f);
+        glVertex3f((float)0, (float)0, 110f);
+        glEnd();
+    }
+    /// <summary>
+    /// Both matrices are reset to identity on every call, so it is safe to call once per frame and
+    /// again from reshape without transforms piling up.
+    /// </summary>
+    public static void setProjection() {
+        double n;
+        double s;
+        glMatrixMode(5889u);
+        glLoadIdentity();
+        // The aspect ratio comes from resX and resY, which are set only by reshape, so reshape
+        // must run before this is called.
+        gluPerspective(60d, (float)resX/(float)resY, 1d, 256d);
+        glMatrixMode(5888u);
+        glLoadIdentity();
+        gluLookAt((double)0, 50d, 100d, (double)0, (double)0, (double)0, (double)0, (double)0, 1d);
+        s = trans;
+        // trans moves the scene along z and a quarter as far along y. For example, trans = 20
+        // shifts it by (0, 5, 20).
+        glTranslated((double)0, s*0.25, s);
+        glRotated(angleX, (double)0, (double)0, -1d);
+        // angleX is scaled to radians so that Cos and Sin can build the second rotation axis. That
+        // axis lies in the z = 0 plane and turns as angleX changes.
+        n = angleX*0.017453292519943295d;
+        glRotated(angleY, System.Math.Cos(n), System.Math.Sin(n), (double)0);
+        // Applied to the geometry first: it moves the grid centre (50, 50) to the origin, so both
+        // rotations turn the scene about the middle of the grid.
+        glTranslated(-50d, -50d, (double)0);
+    }
+    public static void display() {
+        glClear(16640u);
+        setProjection();
+        // Capability 2896 is switched off only while the reference grid is drawn and back on for
+        // drawSurface. Changing this order changes how both are shaded.
+        glDisable(2896u);
+        drawReference();
+        glEnable(2896u);
+        drawSurface(surf);
+        glutSwapBuffers();
+    }
+    public static void mouse(int button, int state, int x, int y) {
+        mouseX = x;
+        mouseY = y;
+        // Maps button 0 to 1, button 2 to 3 and button 1 to 2, but only on state 0. State 1 clears
+        // mouseButton to 0. Every call also updates mouseX and mouseY, so a drag begins from the
+        // pressed position.
+        if (button == 0 && state == 0) {
+            mouseButton = 1;
+        }
+        else if (button == 2 && state == 0) {
+            mouseButton = 3;
+        }
+        else if (button == 1 && state == 0) {
+            mouseButton = 2;
+        }
+        else if (state == 1) {
+            mouseButton = 0;
+        }
+        glutPostRedisplay();
+    }
+    public static void motion(int x, int y) {
+        oldMouseX = mouseX;
+        oldMouseY = mouseY;
+        mouseX = x;
+        mouseY = y;
+        // For example, a drag from (100, 100) to (90, 95) with mouseButton 1 adds 10 to angleX and
+        // 5 to angleY. With mouseButton 3 it adds 10 + 5 = 15 to trans. mouseButton 2 has no
+        // effect in either mode.
+        if (!(move != false)) {
+            if (mouseButton == 1) {
+                angleX = oldMouseX-x+angleX;
+                angleY = oldMouseY-y+angleY;
+            }
+            else if (mouseButton == 3) {
+                trans = oldMouseY-x-y+oldMouseX+trans;
+            }
+        }
+        else if (mouseButton == 1) {
+            // In move mode the same drag calls moveSelectedX with -10 and moveSelectedY with 5.
+            // The y sign is flipped relative to the x one.
+            moveSelectedX(surf, x-oldMouseX);
+            moveSelectedY(surf, oldMouseY-mouseY);
+        }
+        else if (mouseButton == 3) {
+            moveSelectedZ(surf, oldMouseY-y);
+        }
+        glutPostRedisplay();
+    }
+    public static void keyboard(byte key, int x, int y) {
+        if (key == 27) {
+            exit(0);
+        }
+        else if (key == 43) {
+            increaseLevel(surf);
+        }
+        else if (key == 99) {
+            setShowControlMesh(surf, true);
+        }
+        else if (key == 115) {
+            setSmoothShading(surf, true);
+        }
+        else if (key == 104) {
+            setShowControlMesh(surf, false);
+        }
+        else if (key == 102) {
+            setSmoothShading(surf, false);
+        }
+        else if (key == 45) {
+            decreaseLevel(surf);
+        }
+        else if (key == 32) {
+            // Flips move between camera mode and control-point mode.
+            move = move == true ? move = false : move = true;
+        }
+        glutPostRedisplay();
+    }
+    public static void special(int key, int x, int y) {
+        if (key == 100) {
+            selectPreviousRow(surf);
+        }
+        else if (key == 102) {
+            selectNextPoint(surf);
+        }
+        else if (key == 101) {
+            selectNextRow(surf);
+        }
+        else if (key == 103) {
+            selectPreviousPoint(surf);
+        }
+        else {
+            // Unhandled key codes return here, so they do not trigger a redraw.
+            return;
+        }
+        glutPostRedisplay();
+    }
+    public static void reshape(int width, int height) {
+        // Stores the size that setProjection reads for its aspect ratio.
+        resX = width;
+        resY = height;
+        glViewport(0, 0, width, height);
+        setProjection();
+        glutPostRedisplay();
+    }
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
+    public static extern uint _mainCRTStartup();
+    public static void freeSurface(subdivSurface* n) {
+        uint s;
+        uint x;
+        // The words at offsets 0, 4 and 8 are treated as 32-bit addresses. Each one that is
+        // non-zero is released, and zero entries are skipped. The surface structure itself is not
+        // released here, and the fields are not cleared.
+        uint y = (uint)(*(int*)((byte*)n+0));
+        if (y != 0u) {
+            delete((void*)y);
+        }
+        x = (uint)(*(int*)((byte*)n+4));
+        if (x != 0u) {
+            delete((void*)x);
+        }
+        s = (uint)(*(int*)((byte*)n+8));
+        if (s != 0u) {
+            delete((void*)s);
+        }
+    }
+    public static void setSmoothShading(subdivSurface* n, [MarshalAs(UnmanagedType.U1)] bool s) {
+        *(bool*)((byte*)n+37) = s;
+        if (s != false) {
+            glEnable(7425u);
+        }
+        else {
+            glDisable(7425u);
+        }
+    }
+    public static void setShowControlMesh(subdivSurface* n, [MarshalAs(UnmanagedType.U1)] bool s) {
+        *(bool*)((byte*)n+38) = s;
+    }
+    public static void selectPreviousRow(subdivSurface* n) {
+        int s;
+        int x = *(int*)((byte*)n+40);
+        s = *(int*)((byte*)n+16);
+        // The selection index at offset 40 is row-major, and the int at offset 16 is the step
+        // between rows. Moving up is allowed only when a full row step stays at or above 0. With a
+        // step of 4, index 3 stays put and index 7 becomes 3.
+        if (x >= s) {
+            *(int*)((byte*)n+40) = x-s;
+        }
+    }
+    public static void selectNextRow(subdivSurface* n) {
+        int s;
+        int x = *(int*)((byte*)n+16);
+        s = *(int*)((byte*)n+40);
+        // With a step of 4 and 3 at offset 12, the bound is (3 - 1) × 4 = 8. Index 7 becomes 11,
+        // and index 8 stays put.
+        if (s < (*(int*)((byte*)n+12)-1)*x) {
+            *(int*)((byte*)n+40) = s+x;
+        }
+    }
+    public static void selectNextPoint(subdivSurface* n) {
+        int s = *(int*)((byte*)n+40);
+        // The last valid index is step × rows - 1, which is 11 for 4 by 3. Stepping goes past row
+        // ends into the next row and never wraps to 0.
+        if (s < *(int*)((byte*)n+16)*(*(int*)((byte*)n+12))-1) {
+            *(int*)((byte*)n+40) = s+1;
+        }
+    }
+    public static void selectPreviousPoint(subdivSurface* n) {
+        int s = *(int*)((byte*)n+40);
+        if (s > 0) {
+            *(int*)((byte*)n+40) = s-1;
+        }
+    }
+    [return: MarshalAs(UnmanagedType.U1)]
+    public static bool decreaseLevel(subdivSurface* n) {
+        // Calls setLevel with the value at offset 28 minus one and always returns true, whatever
+        // setLevel does with the result.
+        setLevel(n, *(int*)((byte*)n+28)-1);
+        return true;
+    }
+}
