@@ -18,6 +18,7 @@ internal unsafe partial class Module {
     /// These externs bind straight to native functions with their signatures kept as declared, so
     /// each call passes its arguments through unchanged.
     /// </summary>
+    [DllImport("libstdc++.so.6", EntryPoint = "_ZStlsISt11char_traitsIcEERSt13basic_ostreamIcT_ES5_c")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern ostream* writeChar(ostream* p0, byte p1);
@@ -27,84 +28,111 @@ internal unsafe partial class Module {
         // passed on as 255.
         return writeChar(n, (byte)__unnamed000);
     }
+    [DllImport("libstdc++.so.6", EntryPoint = "_ZNSo5flushEv")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern ostream* flushStream(ostream* p0);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glEnd();
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glVertex3f(float p0, float p1, float p2);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glBegin(uint p0);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glColor3f(float p0, float p1, float p2);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glRotated(double p0, double p1, double p2, double p3);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glTranslated(double p0, double p1, double p2);
+    [DllImport("libGLU.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void gluLookAt(double p0, double p1, double p2, double p3, double p4, double p5, double p6, double p7, double p8);
+    [DllImport("libGLU.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void gluPerspective(double p0, double p1, double p2, double p3);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glLoadIdentity();
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glMatrixMode(uint p0);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glDisable(uint p0);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glClearColor(float p0, float p1, float p2, float p3);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glMaterialfv(uint p0, uint p1, float* p2);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glLightModelfv(uint p0, float* p1);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glEnable(uint p0);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glLightfv(uint p0, uint p1, float* p2);
+    [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glutSwapBuffers();
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glClear(uint p0);
+    [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glutPostRedisplay();
+    [DllImport("libc.so.6")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void exit(int p0);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glViewport(int p0, int p1, int p2, int p3);
+    [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glutMainLoop();
+    [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glutInitDisplayMode(uint p0);
+    [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glutInitWindowSize(int p0, int p1);
+    [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glutInitWindowPosition(int p0, int p1);
+    [DllImport("libnew.so")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void* @new(uint p0);
@@ -119,21 +147,27 @@ internal unsafe partial class Module {
     public static ostream* flush(ostream* _outs) {
         return flushStream(_outs);
     }
+    [DllImport("libstdc++.so.6", EntryPoint = "_ZStlsISt11char_traitsIcEERSt13basic_ostreamIcT_ES5_PKc")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern ostream* writeString(ostream* p0, sbyte* p1);
+    [DllImport("libnew.so")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void delete(void* p0);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glPopMatrix();
+    [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glutSolidCube(double p0);
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glPushMatrix();
+    [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void glNormal3f(float p0, float p1, float p2);
