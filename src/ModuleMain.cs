@@ -154,16 +154,16 @@ internal unsafe partial class Module {
     public static void writeHelp(ostream* n) {
         string[] lines = {
             "Keys:",
-            "  + / -       finer / coarser surface (levels 0 to 5)",
-            "  s / f       smooth / faceted shading",
-            "  c / h       show / hide the control mesh",
-            "  Up / Left   select the control point a row forward / back",
+            "  + / -         finer / coarser surface (levels 0 to 5)",
+            "  s / f         smooth / faceted shading",
+            "  c / h         show / hide the control mesh",
+            "  Up / Left     select the control point a row forward / back",
             "  Right / Down  select the next / previous control point",
-            "  space       switch the mouse between the camera and the selected point",
-            "  Esc         quit",
+            "  space         switch the mouse between the camera and the selected point",
+            "  Esc           quit",
             "Mouse:",
-            "  left drag   turn the view; when moving a point, move it in x and y",
-            "  right drag  move the view; when moving a point, move it in z",
+            "  left drag     turn the view; when moving a point, move it in x and y",
+            "  right drag    move the view; when moving a point, move it in z",
         };
         foreach (string line in lines) {
             IntPtr s = Marshal.StringToHGlobalAnsi(line);

@@ -128,9 +128,7 @@ public unsafe class ModuleTests {
             Module.motion(90, 95);
             Module.mouse(2, 1, 90, 95);
             Assert.Equal(new[] { x+10, y+5, trans+15 }, new[] { Module.angleX, Module.angleY, Module.trans });
-            fixed (float* p = control) {
-                near(control, Module.array(surf, 0));
-            }
+            near(control, Module.array(surf, 0));
         });
     }
     [Fact]
