@@ -183,6 +183,7 @@ internal unsafe partial class Module {
     public static bool setLevel(subdivSurface* n, int level) {
         int rows = *(int*)((byte*)n+12);
         int points = *(int*)((byte*)n+16);
+        float* c;
         float* p;
         float* m;
         if (level < 0 || level > 5) {
@@ -192,8 +193,9 @@ internal unsafe partial class Module {
         delete(array(n, 4));
         delete(array(n, 8));
         p = (float*)@new((uint)(rows*points*12));
+        c = array(n, 0);
         for (int i = 0; i < rows*points*3; i++) {
-            p[i] = array(n, 0)[i];
+            p[i] = c[i];
         }
         for (int l = 0; l < level; l++) {
             // Every row first, then every column of the widened grid.
@@ -277,6 +279,8 @@ internal unsafe partial class Module {
         float* c = array(n, 0);
         float* facet = stackalloc float[3];
         int points = *(int*)((byte*)n+24);
+        int rows;
+        int columns;
         glBegin(7u);
         for (int k = 0; k < (*(int*)((byte*)n+20)-1)*points; k++) {
             if (k%points == points-1) {
@@ -296,16 +300,17 @@ internal unsafe partial class Module {
         if (!*(bool*)((byte*)n+38)) {
             return;
         }
-        points = *(int*)((byte*)n+16);
+        rows = *(int*)((byte*)n+12);
+        columns = *(int*)((byte*)n+16);
         glDisable(2896u);
         glColor3f(0f, 0f, 0f);
-        for (int i = 0; i < *(int*)((byte*)n+12); i++) {
-            drawLine(c+i*points*3, points, 3);
+        for (int i = 0; i < rows; i++) {
+            drawLine(c+i*columns*3, columns, 3);
         }
-        for (int j = 0; j < points; j++) {
-            drawLine(c+j*3, *(int*)((byte*)n+12), points*3);
+        for (int j = 0; j < columns; j++) {
+            drawLine(c+j*3, rows, columns*3);
         }
-        for (int k = 0; k < *(int*)((byte*)n+12)*points; k++) {
+        for (int k = 0; k < rows*columns; k++) {
             if (k == *(int*)((byte*)n+40)) {
                 glColor3f(1f, 0f, 0f);
             }
