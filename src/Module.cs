@@ -95,6 +95,10 @@ internal unsafe partial class Module {
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
+    public static extern void glShadeModel(uint p0);
+    [DllImport("libGL.so.1")]
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
+     SuppressUnmanagedCodeSecurity]
     public static extern void glLightfv(uint p0, uint p1, float* p2);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
@@ -323,7 +327,7 @@ internal unsafe partial class Module {
     }
     public static void special(int key, int x, int y) {
         if (key == 100) {
-            selectPreviousRow(surf);
+            selectPreviousPoint(surf);
         }
         else if (key == 102) {
             selectNextPoint(surf);
@@ -332,7 +336,7 @@ internal unsafe partial class Module {
             selectNextRow(surf);
         }
         else if (key == 103) {
-            selectPreviousPoint(surf);
+            selectPreviousRow(surf);
         }
         else {
             // Unhandled key codes return here, so they do not trigger a redraw.
@@ -373,10 +377,10 @@ internal unsafe partial class Module {
     public static void setSmoothShading(subdivSurface* n, [MarshalAs(UnmanagedType.U1)] bool s) {
         *(bool*)((byte*)n+37) = s;
         if (s != false) {
-            glEnable(7425u);
+            glShadeModel(7425u);
         }
         else {
-            glDisable(7425u);
+            glShadeModel(7424u);
         }
     }
     public static void setShowControlMesh(subdivSurface* n, [MarshalAs(UnmanagedType.U1)] bool s) {
@@ -387,7 +391,7 @@ internal unsafe partial class Module {
         int x = *(int*)((byte*)n+40);
         s = *(int*)((byte*)n+16);
         // The selection index at offset 40 is row-major, and the int at offset 16 is the step
-        // between rows. Moving up is allowed only when a full row step stays at or above 0. With a
+        // between rows. Moving down is allowed only when a full row step stays at or above 0. With a
         // step of 4, index 3 stays put and index 7 becomes 3.
         if (x >= s) {
             *(int*)((byte*)n+40) = x-s;

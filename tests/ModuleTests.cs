@@ -190,8 +190,8 @@ public unsafe class ModuleTests {
     [Fact]
     public void ArrowKeysMoveTheSelectionWithinTheGrid() {
         test(() => {
-            // up, right, down and left, as GLUT numbers them
-            int[] keys = { 101, 101, 101, 102, 102, 102, 102, 103, 100, 100, 100, 103, 103, 103 };
+            // up, right, left and down, as GLUT numbers them
+            int[] keys = { 101, 101, 101, 102, 102, 102, 102, 100, 103, 103, 103, 100, 100, 100 };
             int[] selected = { 4, 8, 8, 9, 10, 11, 11, 10, 6, 2, 2, 1, 0, 0 };
             for (int i = 0; i < keys.Length; i++) {
                 Module.special(keys[i], 0, 0);
@@ -213,9 +213,11 @@ public unsafe class ModuleTests {
             Assert.True(count(shown, 0, 0, 0) > 0);
             Assert.True(count(shown, 255, 0, 0) > count(hidden, 255, 0, 0));
             press('f');
+            Assert.Equal(0u, glGetError());
             Assert.False(flag(37));
             Assert.False(frame().SequenceEqual(shown));
             press('s');
+            Assert.Equal(0u, glGetError());
             Assert.True(flag(37));
             Assert.True(frame().SequenceEqual(shown));
         });
