@@ -21,7 +21,7 @@ internal unsafe partial class Module {
     [DllImport("libstdc++.so.6", EntryPoint = "_ZStlsISt11char_traitsIcEERSt13basic_ostreamIcT_ES5_c")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern ostream* writeChar(ostream* p0, byte p1);
+    public static extern ostream* writeChar(ostream* stream, byte c);
     [SpecialName]
     public static ostream* writeChar(ostream* n, sbyte __unnamed000) {
         // The cast is unchecked by default, so negative values wrap rather than throw: -1 is
@@ -31,7 +31,7 @@ internal unsafe partial class Module {
     [DllImport("libstdc++.so.6", EntryPoint = "_ZNSo5flushEv")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern ostream* flushStream(ostream* p0);
+    public static extern ostream* flushStream(ostream* stream);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
@@ -39,31 +39,31 @@ internal unsafe partial class Module {
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glVertex3f(float p0, float p1, float p2);
+    public static extern void glVertex3f(float x, float y, float z);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glBegin(uint p0);
+    public static extern void glBegin(uint mode);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glColor3f(float p0, float p1, float p2);
+    public static extern void glColor3f(float red, float green, float blue);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glRotated(double p0, double p1, double p2, double p3);
+    public static extern void glRotated(double angle, double x, double y, double z);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glTranslated(double p0, double p1, double p2);
+    public static extern void glTranslated(double x, double y, double z);
     [DllImport("libGLU.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void gluLookAt(double p0, double p1, double p2, double p3, double p4, double p5, double p6, double p7, double p8);
+    public static extern void gluLookAt(double eyeX, double eyeY, double eyeZ, double centerX, double centerY, double centerZ, double upX, double upY, double upZ);
     [DllImport("libGLU.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void gluPerspective(double p0, double p1, double p2, double p3);
+    public static extern void gluPerspective(double fovy, double aspect, double zNear, double zFar);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
@@ -71,35 +71,35 @@ internal unsafe partial class Module {
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glMatrixMode(uint p0);
+    public static extern void glMatrixMode(uint mode);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glDisable(uint p0);
+    public static extern void glDisable(uint cap);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glClearColor(float p0, float p1, float p2, float p3);
+    public static extern void glClearColor(float red, float green, float blue, float alpha);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glMaterialfv(uint p0, uint p1, float* p2);
+    public static extern void glMaterialfv(uint face, uint pname, float* values);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glLightModelfv(uint p0, float* p1);
+    public static extern void glLightModelfv(uint pname, float* values);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glEnable(uint p0);
+    public static extern void glEnable(uint cap);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glShadeModel(uint p0);
+    public static extern void glShadeModel(uint mode);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glLightfv(uint p0, uint p1, float* p2);
+    public static extern void glLightfv(uint light, uint pname, float* values);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
@@ -107,7 +107,7 @@ internal unsafe partial class Module {
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glClear(uint p0);
+    public static extern void glClear(uint mask);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
@@ -115,11 +115,11 @@ internal unsafe partial class Module {
     [DllImport("libc.so.6")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void exit(int p0);
+    public static extern void exit(int status);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glViewport(int p0, int p1, int p2, int p3);
+    public static extern void glViewport(int x, int y, int width, int height);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
@@ -127,19 +127,19 @@ internal unsafe partial class Module {
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glutInitDisplayMode(uint p0);
+    public static extern void glutInitDisplayMode(uint mode);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glutInitWindowSize(int p0, int p1);
+    public static extern void glutInitWindowSize(int width, int height);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glutInitWindowPosition(int p0, int p1);
+    public static extern void glutInitWindowPosition(int x, int y);
     [DllImport("libnew.so")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void* @new(uint p0);
+    public static extern void* @new(uint size);
     public static ostream* endl(ostream* _outs) {
         ostream* n;
         // Writes byte 10 and then flushes the stream that writeChar returned, so both steps act on
@@ -154,11 +154,11 @@ internal unsafe partial class Module {
     [DllImport("libstdc++.so.6", EntryPoint = "_ZStlsISt11char_traitsIcEERSt13basic_ostreamIcT_ES5_PKc")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern ostream* writeString(ostream* p0, sbyte* p1);
+    public static extern ostream* writeString(ostream* stream, sbyte* s);
     [DllImport("libnew.so")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void delete(void* p0);
+    public static extern void delete(void* block);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
@@ -166,7 +166,7 @@ internal unsafe partial class Module {
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glutSolidCube(double p0);
+    public static extern void glutSolidCube(double size);
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
@@ -174,7 +174,7 @@ internal unsafe partial class Module {
     [DllImport("libGL.so.1")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glNormal3f(float p0, float p1, float p2);
+    public static extern void glNormal3f(float x, float y, float z);
     public static void drawReference() {
         // Draws eleven grid lines in each direction at 0, 10, … 100 on the z = 0 plane, each 100
         // units long, in grey. After them come three axis lines in red, green and blue that run

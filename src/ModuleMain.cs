@@ -53,35 +53,35 @@ internal unsafe partial class Module {
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glutInit(int* p0, sbyte** p1);
+    public static extern void glutInit(int* argcp, sbyte** argv);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern int glutCreateWindow(sbyte* p0);
+    public static extern int glutCreateWindow(sbyte* title);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glutDisplayFunc(displayCallback p0);
+    public static extern void glutDisplayFunc(displayCallback func);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glutReshapeFunc(pointCallback p0);
+    public static extern void glutReshapeFunc(pointCallback func);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glutMouseFunc(mouseCallback p0);
+    public static extern void glutMouseFunc(mouseCallback func);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glutMotionFunc(pointCallback p0);
+    public static extern void glutMotionFunc(pointCallback func);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glutKeyboardFunc(keyboardCallback p0);
+    public static extern void glutKeyboardFunc(keyboardCallback func);
     [DllImport("libglut.so.3.12")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
-    public static extern void glutSpecialFunc(specialCallback p0);
+    public static extern void glutSpecialFunc(specialCallback func);
     // std::cout is a data symbol, so its address comes from the dynamic loader; ios_base::Init's
     // constructor builds the standard streams before the first write.
     [DllImport("libdl.so.2")]
@@ -89,7 +89,7 @@ internal unsafe partial class Module {
     [DllImport("libdl.so.2")]
     static extern void* dlsym(void* handle, string name);
     [DllImport("libstdc++.so.6", EntryPoint = "_ZNSt8ios_base4InitC1Ev")]
-    static extern void initStreams(byte* p0);
+    static extern void initStreams(byte* init);
 
     public static void Main(string[] args) {
         start(args);
