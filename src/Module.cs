@@ -23,10 +23,10 @@ internal unsafe partial class Module {
      SuppressUnmanagedCodeSecurity]
     public static extern ostream* writeChar(ostream* stream, byte c);
     [SpecialName]
-    public static ostream* writeChar(ostream* n, sbyte __unnamed000) {
+    public static ostream* writeChar(ostream* stream, sbyte c) {
         // The cast is unchecked by default, so negative values wrap rather than throw: -1 is
         // passed on as 255.
-        return writeChar(n, (byte)__unnamed000);
+        return writeChar(stream, (byte)c);
     }
     [DllImport("libstdc++.so.6", EntryPoint = "_ZNSo5flushEv")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
@@ -140,16 +140,16 @@ internal unsafe partial class Module {
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern void* @new(uint size);
-    public static ostream* endl(ostream* _outs) {
-        ostream* n;
+    public static ostream* endl(ostream* stream) {
+        ostream* written;
         // Writes byte 10 and then flushes the stream that writeChar returned, so both steps act on
         // the same stream and it can be chained.
-        n = writeChar(_outs, (byte)10);
-        flushStream(n);
-        return n;
+        written = writeChar(stream, (byte)10);
+        flushStream(written);
+        return written;
     }
-    public static ostream* flush(ostream* _outs) {
-        return flushStream(_outs);
+    public static ostream* flush(ostream* stream) {
+        return flushStream(stream);
     }
     [DllImport("libstdc++.so.6", EntryPoint = "_ZStlsISt11char_traitsIcEERSt13basic_ostreamIcT_ES5_PKc")]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
@@ -180,20 +180,20 @@ internal unsafe partial class Module {
         // units long, in grey. After them come three axis lines in red, green and blue that run
         // from -10 to 110, so they stick out past the grid's edges.
         float n;
-        int s = 0;
+        int position = 0;
         glColor3f(0.7f, 0.7f, 0.7f);
         do {
-            // Each pass opens its own primitive for two segments: one at x = s running along y,
-            // and one at y = s running along x.
+            // Each pass opens its own primitive for two segments: one at x = position running
+            // along y, and one at y = position running along x.
             glBegin(1u);
-            n = s;
+            n = position;
             glVertex3f(n, (float)0, (float)0);
             glVertex3f(n, 100f, (float)0);
             glVertex3f((float)0, n, (float)0);
             glVertex3f(100f, n, (float)0);
             glEnd();
-            s = s+10;
-        } while (s <= 100);
+            position = position+10;
+        } while (position <= 100);
         glColor3f((float)1, (float)0, (float)0);
         glBegin(1u);
         glVertex3f(-10f, (float)0, (float)0);
@@ -215,7 +215,7 @@ internal unsafe partial class Module {
     /// again from reshape without transforms piling up.
     /// </summary>
     public static void setProjection() {
-        double n;
+        double radians;
         double s;
         glMatrixMode(5889u);
         glLoadIdentity();
@@ -232,8 +232,8 @@ internal unsafe partial class Module {
         glRotated(angleX, (double)0, (double)0, -1d);
         // angleX is scaled to radians so that Cos and Sin can build the second rotation axis. That
         // axis lies in the z = 0 plane and turns as angleX changes.
-        n = angleX*0.017453292519943295d;
-        glRotated(angleY, System.Math.Cos(n), System.Math.Sin(n), (double)0);
+        radians = angleX*0.017453292519943295d;
+        glRotated(angleY, System.Math.Cos(radians), System.Math.Sin(radians), (double)0);
         // Applied to the geometry first: it moves the grid centre (50, 50) to the origin, so both
         // rotations turn the scene about the middle of the grid.
         glTranslated(-50d, -50d, (double)0);
@@ -355,77 +355,77 @@ internal unsafe partial class Module {
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig),
      SuppressUnmanagedCodeSecurity]
     public static extern uint _mainCRTStartup();
-    public static void freeSurface(subdivSurface* n) {
-        uint s;
-        uint x;
+    public static void freeSurface(subdivSurface* surface) {
+        uint normals;
+        uint refined;
         // The words at offsets 0, 4 and 8 are treated as 32-bit addresses. Each one that is
         // non-zero is released, and zero entries are skipped. The surface structure itself is not
         // released here, and the fields are not cleared.
-        uint y = (uint)(*(int*)((byte*)n+0));
-        if (y != 0u) {
-            delete((void*)y);
+        uint control = (uint)(*(int*)((byte*)surface+0));
+        if (control != 0u) {
+            delete((void*)control);
         }
-        x = (uint)(*(int*)((byte*)n+4));
-        if (x != 0u) {
-            delete((void*)x);
+        refined = (uint)(*(int*)((byte*)surface+4));
+        if (refined != 0u) {
+            delete((void*)refined);
         }
-        s = (uint)(*(int*)((byte*)n+8));
-        if (s != 0u) {
-            delete((void*)s);
+        normals = (uint)(*(int*)((byte*)surface+8));
+        if (normals != 0u) {
+            delete((void*)normals);
         }
     }
-    public static void setSmoothShading(subdivSurface* n, [MarshalAs(UnmanagedType.U1)] bool s) {
-        *(bool*)((byte*)n+37) = s;
-        if (s != false) {
+    public static void setSmoothShading(subdivSurface* surface, [MarshalAs(UnmanagedType.U1)] bool smooth) {
+        *(bool*)((byte*)surface+37) = smooth;
+        if (smooth != false) {
             glShadeModel(7425u);
         }
         else {
             glShadeModel(7424u);
         }
     }
-    public static void setShowControlMesh(subdivSurface* n, [MarshalAs(UnmanagedType.U1)] bool s) {
-        *(bool*)((byte*)n+38) = s;
+    public static void setShowControlMesh(subdivSurface* surface, [MarshalAs(UnmanagedType.U1)] bool show) {
+        *(bool*)((byte*)surface+38) = show;
     }
-    public static void selectPreviousRow(subdivSurface* n) {
-        int s;
-        int x = *(int*)((byte*)n+40);
-        s = *(int*)((byte*)n+16);
+    public static void selectPreviousRow(subdivSurface* surface) {
+        int step;
+        int selected = *(int*)((byte*)surface+40);
+        step = *(int*)((byte*)surface+16);
         // The selection index at offset 40 is row-major, and the int at offset 16 is the step
         // between rows. Moving down is allowed only when a full row step stays at or above 0. With a
         // step of 4, index 3 stays put and index 7 becomes 3.
-        if (x >= s) {
-            *(int*)((byte*)n+40) = x-s;
+        if (selected >= step) {
+            *(int*)((byte*)surface+40) = selected-step;
         }
     }
-    public static void selectNextRow(subdivSurface* n) {
-        int s;
-        int x = *(int*)((byte*)n+16);
-        s = *(int*)((byte*)n+40);
+    public static void selectNextRow(subdivSurface* surface) {
+        int selected;
+        int step = *(int*)((byte*)surface+16);
+        selected = *(int*)((byte*)surface+40);
         // With a step of 4 and 3 at offset 12, the bound is (3 - 1) × 4 = 8. Index 7 becomes 11,
         // and index 8 stays put.
-        if (s < (*(int*)((byte*)n+12)-1)*x) {
-            *(int*)((byte*)n+40) = s+x;
+        if (selected < (*(int*)((byte*)surface+12)-1)*step) {
+            *(int*)((byte*)surface+40) = selected+step;
         }
     }
-    public static void selectNextPoint(subdivSurface* n) {
-        int s = *(int*)((byte*)n+40);
+    public static void selectNextPoint(subdivSurface* surface) {
+        int selected = *(int*)((byte*)surface+40);
         // The last valid index is step × rows - 1, which is 11 for 4 by 3. Stepping goes past row
         // ends into the next row and never wraps to 0.
-        if (s < *(int*)((byte*)n+16)*(*(int*)((byte*)n+12))-1) {
-            *(int*)((byte*)n+40) = s+1;
+        if (selected < *(int*)((byte*)surface+16)*(*(int*)((byte*)surface+12))-1) {
+            *(int*)((byte*)surface+40) = selected+1;
         }
     }
-    public static void selectPreviousPoint(subdivSurface* n) {
-        int s = *(int*)((byte*)n+40);
-        if (s > 0) {
-            *(int*)((byte*)n+40) = s-1;
+    public static void selectPreviousPoint(subdivSurface* surface) {
+        int selected = *(int*)((byte*)surface+40);
+        if (selected > 0) {
+            *(int*)((byte*)surface+40) = selected-1;
         }
     }
     [return: MarshalAs(UnmanagedType.U1)]
-    public static bool decreaseLevel(subdivSurface* n) {
+    public static bool decreaseLevel(subdivSurface* surface) {
         // Calls setLevel with the value at offset 28 minus one and always returns true, whatever
         // setLevel does with the result.
-        setLevel(n, *(int*)((byte*)n+28)-1);
+        setLevel(surface, *(int*)((byte*)surface+28)-1);
         return true;
     }
 }

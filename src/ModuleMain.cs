@@ -151,7 +151,7 @@ internal unsafe partial class Module {
         initStreams(&streams);
         writeHelp((ostream*)dlsym(dlopen("libstdc++.so.6", 2), "_ZSt4cout"));
     }
-    public static void writeHelp(ostream* n) {
+    public static void writeHelp(ostream* stream) {
         string[] lines = {
             "Keys:",
             "  + / -         finer / coarser surface (levels 0 to 5)",
@@ -167,33 +167,33 @@ internal unsafe partial class Module {
         };
         foreach (string line in lines) {
             IntPtr s = Marshal.StringToHGlobalAnsi(line);
-            endl(writeString(n, (sbyte*)s));
+            endl(writeString(stream, (sbyte*)s));
             Marshal.FreeHGlobal(s);
         }
     }
-    /// <summary>The float array whose 32-bit address is kept at offset s of the surface.</summary>
-    public static float* array(subdivSurface* n, int s) {
-        return (float*)(uint)(*(int*)((byte*)n+s));
+    /// <summary>The float array whose 32-bit address is kept at that offset of the surface.</summary>
+    public static float* array(subdivSurface* surface, int offset) {
+        return (float*)(uint)(*(int*)((byte*)surface+offset));
     }
     /// <summary>
     /// Sets the level and rebuilds the refined points and normals from the control points; false,
     /// with nothing changed, for a level outside 0 to 5.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    public static bool setLevel(subdivSurface* n, int level) {
-        int rows = *(int*)((byte*)n+12);
-        int points = *(int*)((byte*)n+16);
+    public static bool setLevel(subdivSurface* surface, int level) {
+        int rows = *(int*)((byte*)surface+12);
+        int points = *(int*)((byte*)surface+16);
         float* c;
         float* p;
         float* m;
         if (level < 0 || level > 5) {
             return false;
         }
-        *(int*)((byte*)n+28) = level;
-        delete(array(n, 4));
-        delete(array(n, 8));
+        *(int*)((byte*)surface+28) = level;
+        delete(array(surface, 4));
+        delete(array(surface, 8));
         p = (float*)@new((uint)(rows*points*12));
-        c = array(n, 0);
+        c = array(surface, 0);
         for (int i = 0; i < rows*points*3; i++) {
             p[i] = c[i];
         }
@@ -223,10 +223,10 @@ internal unsafe partial class Module {
                            m+(i*points+j)*3);
             }
         }
-        *(int*)((byte*)n+4) = (int)p;
-        *(int*)((byte*)n+8) = (int)m;
-        *(int*)((byte*)n+20) = rows;
-        *(int*)((byte*)n+24) = points;
+        *(int*)((byte*)surface+4) = (int)p;
+        *(int*)((byte*)surface+8) = (int)m;
+        *(int*)((byte*)surface+20) = rows;
+        *(int*)((byte*)surface+24) = points;
         return true;
     }
     /// <summary>
@@ -256,52 +256,52 @@ internal unsafe partial class Module {
         m[2] = z/s;
     }
     [return: MarshalAs(UnmanagedType.U1)]
-    public static bool increaseLevel(subdivSurface* n) {
-        setLevel(n, *(int*)((byte*)n+28)+1);
+    public static bool increaseLevel(subdivSurface* surface) {
+        setLevel(surface, *(int*)((byte*)surface+28)+1);
         return true;
     }
-    public static void moveSelectedX(subdivSurface* n, int delta) {
-        moveSelected(n, 0, delta);
+    public static void moveSelectedX(subdivSurface* surface, int delta) {
+        moveSelected(surface, 0, delta);
     }
-    public static void moveSelectedY(subdivSurface* n, int delta) {
-        moveSelected(n, 1, delta);
+    public static void moveSelectedY(subdivSurface* surface, int delta) {
+        moveSelected(surface, 1, delta);
     }
-    public static void moveSelectedZ(subdivSurface* n, int delta) {
-        moveSelected(n, 2, delta);
+    public static void moveSelectedZ(subdivSurface* surface, int delta) {
+        moveSelected(surface, 2, delta);
     }
     /// <summary>Adds delta to coordinate c of the selected control point and rebuilds the surface.</summary>
-    public static void moveSelected(subdivSurface* n, int c, int delta) {
-        array(n, 0)[*(int*)((byte*)n+40)*3+c] += delta;
-        setLevel(n, *(int*)((byte*)n+28));
+    public static void moveSelected(subdivSurface* surface, int c, int delta) {
+        array(surface, 0)[*(int*)((byte*)surface+40)*3+c] += delta;
+        setLevel(surface, *(int*)((byte*)surface+28));
     }
-    public static void drawSurface(subdivSurface* n) {
-        float* p = array(n, 4);
-        float* c = array(n, 0);
+    public static void drawSurface(subdivSurface* surface) {
+        float* p = array(surface, 4);
+        float* c = array(surface, 0);
         float* facet = stackalloc float[3];
-        int points = *(int*)((byte*)n+24);
+        int points = *(int*)((byte*)surface+24);
         int rows;
         int columns;
         glBegin(7u);
-        for (int k = 0; k < (*(int*)((byte*)n+20)-1)*points; k++) {
+        for (int k = 0; k < (*(int*)((byte*)surface+20)-1)*points; k++) {
             if (k%points == points-1) {
                 continue;
             }
             // Without smooth shading the quad gets one normal across its diagonals.
-            if (!*(bool*)((byte*)n+37)) {
+            if (!*(bool*)((byte*)surface+37)) {
                 unitNormal(p+k*3, p+(k+points+1)*3, p+(k+1)*3, p+(k+points)*3, facet);
                 glNormal3f(facet[0], facet[1], facet[2]);
             }
-            drawVertex(n, k);
-            drawVertex(n, k+1);
-            drawVertex(n, k+points+1);
-            drawVertex(n, k+points);
+            drawVertex(surface, k);
+            drawVertex(surface, k+1);
+            drawVertex(surface, k+points+1);
+            drawVertex(surface, k+points);
         }
         glEnd();
-        if (!*(bool*)((byte*)n+38)) {
+        if (!*(bool*)((byte*)surface+38)) {
             return;
         }
-        rows = *(int*)((byte*)n+12);
-        columns = *(int*)((byte*)n+16);
+        rows = *(int*)((byte*)surface+12);
+        columns = *(int*)((byte*)surface+16);
         glDisable(2896u);
         glColor3f(0f, 0f, 0f);
         for (int i = 0; i < rows; i++) {
@@ -311,7 +311,7 @@ internal unsafe partial class Module {
             drawLine(c+j*3, rows, columns*3);
         }
         for (int k = 0; k < rows*columns; k++) {
-            if (k == *(int*)((byte*)n+40)) {
+            if (k == *(int*)((byte*)surface+40)) {
                 glColor3f(1f, 0f, 0f);
             }
             else {
@@ -325,10 +325,10 @@ internal unsafe partial class Module {
         glEnable(2896u);
     }
     /// <summary>Refined point k, with its own normal under smooth shading.</summary>
-    public static void drawVertex(subdivSurface* n, int k) {
-        float* p = array(n, 4)+k*3;
-        float* m = array(n, 8)+k*3;
-        if (*(bool*)((byte*)n+37)) {
+    public static void drawVertex(subdivSurface* surface, int k) {
+        float* p = array(surface, 4)+k*3;
+        float* m = array(surface, 8)+k*3;
+        if (*(bool*)((byte*)surface+37)) {
             glNormal3f(m[0], m[1], m[2]);
         }
         glVertex3f(p[0], p[1], p[2]);
