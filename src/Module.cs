@@ -179,35 +179,33 @@ internal unsafe partial class Module {
         // Draws eleven grid lines in each direction at 0, 10, … 100 on the z = 0 plane, each 100
         // units long, in grey. After them come three axis lines in red, green and blue that run
         // from -10 to 110, so they stick out past the grid's edges.
-        float n;
         int position = 0;
         glColor3f(0.7f, 0.7f, 0.7f);
         do {
             // Each pass opens its own primitive for two segments: one at x = position running
             // along y, and one at y = position running along x.
             glBegin(1u);
-            n = position;
-            glVertex3f(n, (float)0, (float)0);
-            glVertex3f(n, 100f, (float)0);
-            glVertex3f((float)0, n, (float)0);
-            glVertex3f(100f, n, (float)0);
+            glVertex3f(position, 0f, 0f);
+            glVertex3f(position, 100f, 0f);
+            glVertex3f(0f, position, 0f);
+            glVertex3f(100f, position, 0f);
             glEnd();
             position = position+10;
         } while (position <= 100);
-        glColor3f((float)1, (float)0, (float)0);
+        glColor3f(1f, 0f, 0f);
         glBegin(1u);
-        glVertex3f(-10f, (float)0, (float)0);
-        glVertex3f(110f, (float)0, (float)0);
+        glVertex3f(-10f, 0f, 0f);
+        glVertex3f(110f, 0f, 0f);
         glEnd();
-        glColor3f((float)0, (float)1, (float)0);
+        glColor3f(0f, 1f, 0f);
         glBegin(1u);
-        glVertex3f((float)0, -10f, (float)0);
-        glVertex3f((float)0, 110f, (float)0);
+        glVertex3f(0f, -10f, 0f);
+        glVertex3f(0f, 110f, 0f);
         glEnd();
-        glColor3f((float)0, (float)0, (float)1);
+        glColor3f(0f, 0f, 1f);
         glBegin(1u);
-        glVertex3f((float)0, (float)0, -10f);
-        glVertex3f((float)0, (float)0, 110f);
+        glVertex3f(0f, 0f, -10f);
+        glVertex3f(0f, 0f, 110f);
         glEnd();
     }
     /// <summary>
@@ -216,27 +214,25 @@ internal unsafe partial class Module {
     /// </summary>
     public static void setProjection() {
         double radians;
-        double s;
         glMatrixMode(5889u);
         glLoadIdentity();
         // The aspect ratio comes from resX and resY, which are set only by reshape, so reshape
         // must run before this is called.
-        gluPerspective(60d, (float)resX/(float)resY, 1d, 256d);
+        gluPerspective(60d, (float)resX/resY, 1d, 256d);
         glMatrixMode(5888u);
         glLoadIdentity();
-        gluLookAt((double)0, 50d, 100d, (double)0, (double)0, (double)0, (double)0, (double)0, 1d);
-        s = trans;
+        gluLookAt(0d, 50d, 100d, 0d, 0d, 0d, 0d, 0d, 1d);
         // trans moves the scene along z and a quarter as far along y. For example, trans = 20
         // shifts it by (0, 5, 20).
-        glTranslated((double)0, s*0.25, s);
-        glRotated(angleX, (double)0, (double)0, -1d);
+        glTranslated(0d, trans*0.25, trans);
+        glRotated(angleX, 0d, 0d, -1d);
         // angleX is scaled to radians so that Cos and Sin can build the second rotation axis. That
         // axis lies in the z = 0 plane and turns as angleX changes.
-        radians = angleX*0.017453292519943295d;
-        glRotated(angleY, System.Math.Cos(radians), System.Math.Sin(radians), (double)0);
+        radians = angleX*(Math.PI/180);
+        glRotated(angleY, Math.Cos(radians), Math.Sin(radians), 0d);
         // Applied to the geometry first: it moves the grid centre (50, 50) to the origin, so both
         // rotations turn the scene about the middle of the grid.
-        glTranslated(-50d, -50d, (double)0);
+        glTranslated(-50d, -50d, 0d);
     }
     public static void display() {
         glClear(16640u);
@@ -277,7 +273,7 @@ internal unsafe partial class Module {
         // For example, a drag from (100, 100) to (90, 95) with mouseButton 1 adds 10 to angleX and
         // 5 to angleY. With mouseButton 3 it adds 10 + 5 = 15 to trans. mouseButton 2 has no
         // effect in either mode.
-        if (!(move != false)) {
+        if (!move) {
             if (mouseButton == 1) {
                 angleX = oldMouseX-x+angleX;
                 angleY = oldMouseY-y+angleY;
@@ -321,7 +317,7 @@ internal unsafe partial class Module {
         }
         else if (key == 32) {
             // Flips move between camera mode and control-point mode.
-            move = move == true ? move = false : move = true;
+            move = !move;
         }
         glutPostRedisplay();
     }
@@ -376,7 +372,7 @@ internal unsafe partial class Module {
     }
     public static void setSmoothShading(subdivSurface* surface, [MarshalAs(UnmanagedType.U1)] bool smooth) {
         *(bool*)((byte*)surface+37) = smooth;
-        if (smooth != false) {
+        if (smooth) {
             glShadeModel(7425u);
         }
         else {
